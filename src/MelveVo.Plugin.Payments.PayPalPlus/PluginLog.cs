@@ -31,6 +31,21 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         public static string SystemName3 => "MelveVo.PalPal3";
 
         /// <summary>
+        /// Gets the path of the plugin's views
+        /// </summary>
+        public static string ViewPath => "~/Views/PaymentPayPalPlus/";
+
+        /// <summary>
+        /// Gets the configuration view path
+        /// </summary>
+        public static string ConfigurationViewPath => ViewPath + "Configure.cshtml";
+
+        /// <summary>
+        /// Gets the folder name of the locale resource files (under ~/Plugins/)
+        /// </summary>
+        public static string ResourceFile => "Plugin.Payments.PayPalPlus";
+
+        /// <summary>
         /// Gets nopCommerce versions and its released dates, for more flexibility it returns the object of DataTime.UtcNow as default 
         /// </summary>
         public static DateTime NopCommerceReleaseDate

@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
             ErrorMessage = "";
             var settingService = Nop.Core.Infrastructure.EngineContext.Current.Resolve<Nop.Services.Configuration.ISettingService>();
             if (settingService == null) return;
-            licCode = settingService.GetSettingByKey(PluginLog.SystemName3, "");
+            licCode = settingService.LoadSetting<PayPalPlusPaymentSettings>().SerialNumber;
             if (string.IsNullOrWhiteSpace(licCode)) licCode = "";
             licCode = licCode.Trim();
             GetLicInfo();

@@ -34,6 +34,20 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         private readonly string _Resources_Folder;
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="InstallLocaleResources"/> class.
+        /// </summary>
+        /// <param name="resourcesFolder">The folder under ~/Plugins/ that holds the locale XML files</param>
+        /// <param name="unliquePropertiesNames">The unliquePropertiesNames<see cref="bool"/></param>
+        public InstallLocaleResources(
+            string resourcesFolder,
+            bool unliquePropertiesNames)
+        {
+            Logging = EngineContext.Current.Resolve<Nop.Services.Configuration.ISettingService>().LoadSetting<PayPalPlusPaymentSettings>().showDebugInfo;
+            Logger = new ZENDATRALogger(Logging);
+            _Resources_Folder = "~/Plugins/" + resourcesFolder;
+        }
+
+        /// <summary>
         /// The Log Message
         /// </summary>
         /// <param name="message">The message<see cref="string"/></param>

@@ -54,6 +54,45 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
 
         #endregion
 
+        #region Ctor
+
+        public PayPalPlusPaymentController(ICustomerService customerService,
+            IOrderService orderService,
+            IOrderProcessingService orderProcessingService,
+            IOrderTotalCalculationService orderTotalCalculationService,
+            ILocalizationService localizationService,
+            IPayPalPlusService paypalService,
+            IGenericAttributeService genericAttributeService,
+            IShoppingCartService shoppingCartService,
+            IWorkContext workContext,
+            IStoreContext storeContext,
+            ILogger logger,
+            IHttpContextAccessor httpContextAccessor,
+            PayPalPlusPaymentSettings payPalPlusPaymentSettings,
+            OrderSettings orderSettings,
+            CommonSettings commonSettings)
+        {
+            _customerService = customerService;
+            _orderService = orderService;
+            _orderProcessingService = orderProcessingService;
+            _orderTotalCalculationService = orderTotalCalculationService;
+            _localizationService = localizationService;
+            _paypalService = paypalService;
+            _genericAttributeService = genericAttributeService;
+            _shoppingCartService = shoppingCartService;
+            _workContext = workContext;
+            _storeContext = storeContext;
+            _logger = logger;
+            _httpContextAccessor = httpContextAccessor;
+            _payPalPlusPaymentSettings = payPalPlusPaymentSettings;
+            _orderSettings = orderSettings;
+            _commonSettings = commonSettings;
+            _debug = payPalPlusPaymentSettings.showDebugInfo;
+            _zendatraLogger = new ZENDATRALogger(_debug);
+        }
+
+        #endregion
+
         #region Private Methods
 
         private void DebugLog(string message)
@@ -403,6 +442,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
                     CustomerId = _workContext.CurrentCustomer.Id,
                     TransactionId = payPalInfo.PaymentID,
                     PayerId = payPalInfo.PayerID,
+                    PaymentToken = payPalInfo.Token,
                     OrderGuid = payPalInfo.OrderGuid
                 };
 

@@ -12,9 +12,7 @@ using Nop.Core.Domain.Security;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Logging;
-using Nop.Services.Messages;
 using Nop.Services.Payments;
-using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
@@ -22,7 +20,6 @@ using Nop.Web.Framework.Mvc.Filters;
 using Nop.Services;
 using Nop.Services.Localization;
 using Nop.Services.Stores;
-using Nop.Web.Framework.Extensions;
 using MelveVo.Plugin.Payments.PayPalPlus.Models;
 using Nop.Core.Domain.Stores;
 using PayPal.Api;
@@ -105,7 +102,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
                 {
                     name = "CUSTOMER.DISPUTE.RESOLVED" 
                 } };
-                webhook.url = string.Format("{0}Plugins/PaymentPayPalPlus/GetWebhookId", this._webHelper.GetStoreLocation(store.SslEnabled));
+                webhook.url = string.Format("{0}Plugins/PaymentPayPalPlus/Webhook", this._webHelper.GetStoreLocation(store.SslEnabled));
                 result = webhook.Create(context).id;
             } catch (PayPal.PayPalException pex)
             {
@@ -131,7 +128,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
         {
             if (!_permissionService.Authorize(StandardPermissionProvider.ManagePaymentMethods))
                 return AccessDeniedView();
-            new InstallLocaleResources(PayPalPlusPaymentDefaults.ResourceFile, unliquePropertiesNames: false).Update();
+            new InstallLocaleResources(PluginLog.ResourceFile, unliquePropertiesNames: false).Update();
             var storeId = this._storeContext.ActiveStoreScopeConfiguration;
             var settings = this._settingService.LoadSetting<PayPalPlusPaymentSettings>(storeId);
             var model = new ConfigurationModel
@@ -171,7 +168,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
                 model.DescriptionTransaction_OverrideForStore = this._settingService.SettingExists(settings, x => x.DescriptionTransaction, storeId);
             }
             this.CheckLicense();
-            return View(PayPalPlusPaymentDefaults.ConfigurationViewPath, model);
+            return View(PluginLog.ConfigurationViewPath, model);
         }
         
         [HttpPost]

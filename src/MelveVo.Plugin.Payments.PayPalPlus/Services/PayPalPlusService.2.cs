@@ -26,29 +26,29 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
         {
             var result = new PayPalPaymentResult { OrderGuid = processPaymentRequest.OrderGuid };
 
-            var customer = Ee6OATyct6.GetCustomerById(processPaymentRequest.CustomerId);
+            var customer = _customerService.GetCustomerById(processPaymentRequest.CustomerId);
             if (customer == null)
                 throw new Exception("Не найден покупатель");
 
-            var currency = j8uOGaZV4S.GetCurrencyById(SfcOM2N36B.PrimaryStoreCurrencyId, true);
+            var currency = _currencyService.GetCurrencyById(_currencySettings.PrimaryStoreCurrencyId, true);
 
             var cart = customer.ShoppingCartItems.Where(shoppingCartItem => shoppingCartItem.ShoppingCartType == ShoppingCartType.ShoppingCart).LimitPerStore(processPaymentRequest.StoreId).ToList();
             if (cart.Count == 0)
                 throw new Exception("Корзина пуста");
 
-            var settings = QcLOUIkWL8.LoadSetting<PayPalPlusPaymentSettings>(processPaymentRequest.StoreId);
+            var settings = _settingService.LoadSetting<PayPalPlusPaymentSettings>(processPaymentRequest.StoreId);
 
             try
             {
-                var apiContext = GetApiContext(settings);
+                var apiContext = PaypalHelper.GetApiContext(settings);
 
                 var items = new List<Item>();
-                if (!settings.SendItemInfo)
+                if (!settings.IgnoreOrderItems)
                     items = GetItems(cart, customer, processPaymentRequest.StoreId, currency.CurrencyCode);
 
                 var details = GetAmountDetails(processPaymentRequest, cart, items);
 
-                if (settings.SendItemInfo)
+                if (settings.IgnoreOrderItems)
                 {
                     items.Add(new Item
                     {
@@ -64,7 +64,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                 var shippingAddress = customer.ShippingAddress ?? customer.BillingAddress;
                 var billingAddress = customer.BillingAddress ?? customer.ShippingAddress;
 
-                if (!CP1Oi9aY11.ShoppingCartRequiresShipping(cart))
+                if (!_shoppingCartService.ShoppingCartRequiresShipping(cart))
                     shippingAddress = billingAddress;
 
                 if (billingAddress != null && string.IsNullOrEmpty(GetCountryCode(billingAddress)) && shippingAddress != null)
@@ -157,20 +157,20 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                     redirect_urls = redirectUrls
                 };
 
-                if (nFsOkDDWXN)
-                    Log($"Платеж: {payment.ConvertToJson()}");
+                if (_logEnabled)
+                    LogMessage($"Платеж: {payment.ConvertToJson()}");
 
                 var createdPayment = payment.Create(apiContext);
 
-                if (nFsOkDDWXN)
-                    Log($"Созданный платеж: {createdPayment.ConvertToJson()}");
+                if (_logEnabled)
+                    LogMessage($"Созданный платеж: {createdPayment.ConvertToJson()}");
 
                 result.ApprovalUrl = createdPayment.GetApprovalUrl(false);
                 result.PaymentId = createdPayment.id;
                 result.AuthorizationTransactionId = createdPayment.id;
 
-                if (nFsOkDDWXN)
-                    Log($"resultPaymentId: {result.PaymentId} | ApprovalUrl: {result.ApprovalUrl}");
+                if (_logEnabled)
+                    LogMessage($"resultPaymentId: {result.PaymentId} | ApprovalUrl: {result.ApprovalUrl}");
             }
             catch (PayPalException ex)
             {
@@ -194,18 +194,18 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                 if (result.Success)
                     result.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
 
-                if (nFsOkDDWXN)
+                if (_logEnabled)
                 {
                     var strBuilder = new StringBuilder();
                     strBuilder.AppendLine("Ошибка, полученная от Paypal:");
                     foreach (var err in result.Errors)
                         strBuilder.AppendLine($"Ошибка {err}");
-                    Log(strBuilder.ToString());
+                    LogMessage(strBuilder.ToString());
                 }
             }
             catch (Exception e)
             {
-                Log($"Ошибка: {e.Message}");
+                LogMessage($"Ошибка: {e.Message}");
                 result.AddError(e.Message);
             }
             return result;
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
 
         private string _webHelperStoreLocation()
         {
-            return Y3bOwvTLAw.GetStoreLocation(FvLOyXFDPx.CurrentStore.SslEnabled);
+            return _webHelper.GetStoreLocation(_storeContext.CurrentStore.SslEnabled);
         }
 
         #endregion

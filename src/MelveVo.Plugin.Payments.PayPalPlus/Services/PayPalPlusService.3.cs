@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using MelveVo.Plugin.Payments.PayPalPlus.Domain;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -56,12 +55,12 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                     id = processPaymentRequest.TransactionId
                 };
 
-                if (_useSandbox)
-                    WriteToFile("Sandbox execution: " + payment.ConvertToJson());
+                if (_logEnabled)
+                    LogMessage("Sandbox execution: " + payment.ConvertToJson());
 
                 var executedPayment = (Payment)payment.Execute(apiContext, paymentExecution);
-                if (_useSandbox)
-                    WriteToFile("Executed payment: " + executedPayment.ConvertToJson());
+                if (_logEnabled)
+                    LogMessage("Executed payment: " + executedPayment.ConvertToJson());
 
                 result.OrderTotal = decimal.Zero;
                 result.OrderSubTotal = decimal.Zero;
@@ -89,7 +88,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                                 result.NewPaymentStatus = GetPaymentStatus(authorization.state);
                             }
 
-                            result.AuthorizationTransactionCode = authorization.id;
+                            result.AuthorizationTransactionId = authorization.id;
                             amount = authorization.amount;
                         }
                     }
@@ -130,7 +129,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                     if (!string.IsNullOrEmpty(invoiceNumber) && Guid.TryParse(invoiceNumber, out Guid orderGuid))
                         result.OrderGuid = orderGuid;
 
-                    if (_useSandbox)
+                    if (_logEnabled)
                     {
                         var builder = new StringBuilder();
                         builder.AppendLine("Payment execution details");
@@ -143,13 +142,13 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                         builder.AppendLine(string.Format("Currency: {0}", currencyCode));
                         builder.AppendLine("Order guid: " + result.OrderGuid);
                         builder.AppendLine(string.Format("Email: {0}", result.Email));
-                        WriteToFile(builder.ToString());
+                        LogMessage(builder.ToString());
                     }
                 }
             }
             catch (PayPalException exc)
             {
-                WriteToFile("PayPal error: " + (exc.InnerException != null ? exc.InnerException.Message : exc.Message));
+                LogMessage("PayPal error: " + (exc.InnerException != null ? exc.InnerException.Message : exc.Message));
 
                 if (exc is ConnectionException ce)
                 {
@@ -171,7 +170,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             }
             catch (Exception exc)
             {
-                WriteToFile(string.Format("Order Placement: {0}", exc.Message));
+                LogMessage(string.Format("Order Placement: {0}", exc.Message));
 
                 result.AddError(exc.Message);
             }

@@ -32,10 +32,10 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
 
             try
             {
-                var payment = Payment.Get(GetApiContext(settings), paymentId);
-                LogDebug(string.Format("GetPayment response: {0}", payment.ConvertToJson()));
+                var payment = Payment.Get(PaypalHelper.GetApiContext(settings), paymentId);
+                LogMessage(string.Format("GetPayment response: {0}", payment.ConvertToJson()));
 
-                result.PaymentAmount = decimal.Zero;
+                result.OrderTotal = decimal.Zero;
                 result.ShippingAmount = decimal.Zero;
 
                 if (payment.transactions == null || !payment.transactions.Any())
@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                 if (transaction.amount != null)
                 {
                     if (decimal.TryParse(transaction.amount.total, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal amount))
-                        result.PaymentAmount = amount;
+                        result.OrderTotal = amount;
 
                     if (transaction.amount.details != null
                         && decimal.TryParse(transaction.amount.details.shipping, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal shippingAmount))
@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                         result.OrderGuid = orderGuid;
                 }
 
-                if (_isPaymentDebug)
+                if (_logEnabled)
                 {
                     //write debug Information
                     var paymentDetailsBuilder = new StringBuilder();
@@ -71,15 +71,15 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                     paymentDetailsBuilder.AppendLine($"Payment state: {payment.state}");
                     paymentDetailsBuilder.AppendLine($"Payer status: {payment.payer?.status}");
                     paymentDetailsBuilder.AppendLine($"Order id: {result.OrderGuid}");
-                    paymentDetailsBuilder.AppendLine($"Amount: {result.PaymentAmount}");
+                    paymentDetailsBuilder.AppendLine($"Amount: {result.OrderTotal}");
                     paymentDetailsBuilder.AppendLine($"Shipping amount: {result.ShippingAmount}");
 
-                    LogDebug(paymentDetailsBuilder.ToString());
+                    LogMessage(paymentDetailsBuilder.ToString());
                 }
             }
             catch (PayPalException exc)
             {
-                LogDebug($"General: {exc.InnerException?.Message ?? exc.Message}");
+                LogMessage($"General: {exc.InnerException?.Message ?? exc.Message}");
 
                 if (exc is ConnectionException)
                 {
@@ -96,7 +96,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             }
             catch (Exception exc)
             {
-                LogDebug($"General: {exc.Message}");
+                LogMessage($"General: {exc.Message}");
 
                 result.AddError(exc.Message);
             }

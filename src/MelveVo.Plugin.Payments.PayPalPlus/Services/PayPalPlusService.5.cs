@@ -4,10 +4,13 @@ using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
+using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace MelveVo.Plugin.Payments.PayPalPlus.Services
@@ -24,6 +27,157 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
     /// </summary>
     public partial class PayPalPlusService : IPayPalPlusService
     {
+        #region Fields
+
+        private readonly ISettingService _settingService;
+        private readonly ICustomerService _customerService;
+        private readonly ICurrencyService _currencyService;
+        private readonly CurrencySettings _currencySettings;
+        private readonly IStoreService _storeService;
+        private readonly IShoppingCartService _shoppingCartService;
+        private readonly IWebHelper _webHelper;
+        private readonly IStoreContext _storeContext;
+        private readonly ILocalizationService _localizationService;
+        private readonly IProductAttributeParser _productAttributeParser;
+        private readonly IPriceCalculationService _priceCalculationService;
+        private readonly ITaxService _taxService;
+        private readonly bool _logEnabled;
+        private readonly ZENDATRALogger _logger;
+
+        #endregion
+
+        #region Ctor
+
+        public PayPalPlusService(ISettingService settingService,
+            ICustomerService customerService,
+            ICurrencyService currencyService,
+            CurrencySettings currencySettings,
+            IStoreService storeService,
+            IShoppingCartService shoppingCartService,
+            IWebHelper webHelper,
+            IStoreContext storeContext,
+            ILocalizationService localizationService,
+            IProductAttributeParser productAttributeParser,
+            IPriceCalculationService priceCalculationService,
+            ITaxService taxService,
+            PayPalPlusPaymentSettings payPalPlusPaymentSettings)
+        {
+            this._settingService = settingService;
+            this._customerService = customerService;
+            this._currencyService = currencyService;
+            this._currencySettings = currencySettings;
+            this._storeService = storeService;
+            this._shoppingCartService = shoppingCartService;
+            this._webHelper = webHelper;
+            this._storeContext = storeContext;
+            this._localizationService = localizationService;
+            this._productAttributeParser = productAttributeParser;
+            this._priceCalculationService = priceCalculationService;
+            this._taxService = taxService;
+            this._logEnabled = payPalPlusPaymentSettings.showDebugInfo;
+            this._logger = new ZENDATRALogger(this._logEnabled);
+        }
+
+        #endregion
+
+        #region Utilities
+
+        /// <summary>
+        /// Writes the message to the plugin's log file when debug info is on
+        /// </summary>
+        private void LogMessage(string message)
+        {
+            this._logger.LogMessage(message);
+        }
+
+        /// <summary>
+        /// Converts the cart items to PayPal items in the currency given
+        /// </summary>
+        private List<Item> GetItems(IList<ShoppingCartItem> cart, Customer customer, int storeId, string currencyCode)
+        {
+            var items = cart.Select(ConvertShippedItem).Where(item => item != null).ToList();
+            items.ForEach(item => item.currency = currencyCode);
+            return items;
+        }
+
+        /// <summary>
+        /// Gets the amount details: the item subtotal, and what the order total adds to it as handling fee (or takes off as discount)
+        /// </summary>
+        private Details GetAmountDetails(PayPalPaymentRequest processPaymentRequest, IList<ShoppingCartItem> cart, IList<Item> items)
+        {
+            if (!items.Any())
+                items = GetItems(cart, null, processPaymentRequest.StoreId, null);
+
+            var numberFormat = PaypalHelper.GetNumberFormatInfo();
+            var subtotal = items.Sum(item => decimal.Parse(item.price, numberFormat) * int.Parse(item.quantity));
+            var difference = processPaymentRequest.OrderTotal - subtotal;
+            return new Details
+            {
+                subtotal = subtotal.ToString("0.00", numberFormat),
+                handling_fee = Math.Max(difference, decimal.Zero).ToString("0.00", numberFormat),
+                shipping_discount = Math.Max(-difference, decimal.Zero).ToString("0.00", numberFormat)
+            };
+        }
+
+        private string GetCountryCode(Nop.Core.Domain.Common.Address address)
+        {
+            return address.Country?.TwoLetterIsoCode;
+        }
+
+        private string GetStateCode(Nop.Core.Domain.Common.Address address)
+        {
+            return address.StateProvince?.Abbreviation;
+        }
+
+        private string Truncate(string value, int maxLength)
+        {
+            return value == null || value.Length <= maxLength ? value : value.Substring(0, maxLength);
+        }
+
+        private string FormatZipCode(string zipPostalCode)
+        {
+            return zipPostalCode?.Trim();
+        }
+
+        private string GetPhoneNumber(string phoneNumber)
+        {
+            return CommonHelper.EnsureNumericOnly(phoneNumber ?? "");
+        }
+
+        /// <summary>
+        /// Gets the start of the billing cycles: one cycle from now, the first payment being the setup fee
+        /// </summary>
+        private string GetStartDate(Nop.Core.Domain.Catalog.RecurringProductCyclePeriod cyclePeriod, int cycleLength)
+        {
+            var startDate = DateTime.UtcNow;
+            switch (cyclePeriod)
+            {
+                case Nop.Core.Domain.Catalog.RecurringProductCyclePeriod.Days:
+                    startDate = startDate.AddDays(cycleLength);
+                    break;
+                case Nop.Core.Domain.Catalog.RecurringProductCyclePeriod.Weeks:
+                    startDate = startDate.AddDays(7 * cycleLength);
+                    break;
+                case Nop.Core.Domain.Catalog.RecurringProductCyclePeriod.Months:
+                    startDate = startDate.AddMonths(cycleLength);
+                    break;
+                case Nop.Core.Domain.Catalog.RecurringProductCyclePeriod.Years:
+                    startDate = startDate.AddYears(cycleLength);
+                    break;
+            }
+            return startDate.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        }
+
+        private string GetExceptionDetail(Exception exception)
+        {
+            var message = new StringBuilder(exception.Message);
+            for (var inner = exception.InnerException; inner != null; inner = inner.InnerException)
+                message.Append(" ").Append(inner.Message);
+            return message.ToString();
+        }
+
+        #endregion
+
         #region Methods
 
         #region Payment and Subscription methods
@@ -46,7 +200,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             #region Verification of the PaymentRequest Object.
 
             //Validate Agreement Request field
-            if (string.IsNullOrWhiteSpace(processPaymentRequest.PlanId))
+            if (string.IsNullOrWhiteSpace(processPaymentRequest.Token))
                 throw new Exception("No Plan specified!");
 
             var customer = this._customerService.GetCustomerById(processPaymentRequest.CustomerId);
@@ -73,7 +227,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             #region Construct the Agreement
             Agreement agreementToCreate = new Agreement
             {
-                token = processPaymentRequest.PlanId
+                token = processPaymentRequest.Token
             };
             #endregion
 
@@ -155,23 +309,23 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                         //some exceptions will have an error package
                         if (error != null)
                         {
-                            result.Message = string.Format("{0} {1}", error.message, error.information_link);
+                            result.AddError(string.Format("{0} {1}", error.message, error.information_link));
 
                             if (error.details != null)
-                                error.details.ForEach(i => result.Message += string.Format(" : {0}", i.issue));
+                                error.details.ForEach(i => result.AddError(string.Format(" : {0}", i.issue)));
                         }
                 }
 
                 if (result.Success)
                 {
-                    result.Message = ((e.InnerException != null) ? e.InnerException : e).Message;
+                    result.AddError(((e.InnerException != null) ? e.InnerException : e).Message);
                 }
             }
             catch (Exception e)
             {
                 LogMessage(string.Format("Error processing payment: {0}", e.Message));
 
-                result.Message = e.Message;
+                result.AddError(e.Message);
             }
 
             return result;

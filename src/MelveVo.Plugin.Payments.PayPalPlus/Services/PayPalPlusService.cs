@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                 case "authorized":
                     result = PaymentStatus.Authorized;
                     break;
-                case "partially captured":
+                case "partially_refunded":
                     result = PaymentStatus.PartiallyRefunded;
                     break;
                 case "completed":
@@ -52,6 +52,9 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                     result = PaymentStatus.Refunded;
                     break;
                 case "reversed":
+                    result = PaymentStatus.Voided;
+                    break;
+                case "voided":
                     result = PaymentStatus.Voided;
                     break;
                 case "denied":

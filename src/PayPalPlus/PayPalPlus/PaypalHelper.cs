@@ -1,10 +1,24 @@
 using PayPal.Api;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace MelveVo.Plugin.Payments.PayPalPlus
 {
     public class PaypalHelper
     {
+        /// <summary>
+        /// Session key of the executed PayPal payment that the processor turns into the order's payment
+        /// </summary>
+        public const string PayPalPaymentResultKey = "PayPalPlus.PaymentResult";
+
+        /// <summary>
+        /// Gets the number format of the amounts sent to PayPal
+        /// </summary>
+        public static NumberFormatInfo GetNumberFormatInfo()
+        {
+            return NumberFormatInfo.InvariantInfo;
+        }
+
         public static APIContext GetApiContext(PayPalPlusPaymentSettings payPalPlusPaymentSettings)
         {
             var lsMode = payPalPlusPaymentSettings.UseSandbox

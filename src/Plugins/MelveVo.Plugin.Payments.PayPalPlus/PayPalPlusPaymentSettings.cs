@@ -5,6 +5,10 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
 {
     public class PayPalPlusPaymentSettings : ISettings
     {
+        /// <summary>
+        /// The view of the PayPal PLUS library widget
+        /// </summary>
+        public const string METHODNAME = "~/Views/PaymentPayPalPlus/PayPalPlusLibrary.cshtml";
         
         public string ClientId { get; set; }
         

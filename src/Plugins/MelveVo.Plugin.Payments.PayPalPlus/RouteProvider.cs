@@ -13,23 +13,26 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         public void RegisterRoutes(IRouteBuilder routeBuilder)
         {
             routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.Configure", "Plugins/PaymentPayPalPlus/Configure",
-                 new { controller = "PaymentPayPalPlus", action = "Configure" });
+                 new { controller = "PayPalPlusSettings", action = "Configure", area = "Admin" });
 
             
             routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.Webhook", "Plugins/PaymentPayPalPlus/Webhook",
-                 new { controller = "PaymentPayPalPlus", action = "Webhook" });
+                 new { controller = "PayPalPlusPayment", action = "WebhookEventsHandler" });
 
             
-            routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.WebMobileCheckout", "Plugins/PaymentPayPalPlus/WebMobileCheckout",
-                 new { controller = "PaymentPayPalPlus", action = "WebMobileCheckout" });
+            routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.ConfirmPayment", "PayPalPlus/ConfirmPayment",
+                 new { controller = "PayPalPlusPayment", action = "ConfirmOrder" });
 
             
-            routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.Payout", "Plugins/PaymentPayPalPlus/Payout",
-                new { controller = "PaymentPayPalPlus", action = "Payout" });
+            routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.CancelPayment", "PayPalPlus/CancelPayment",
+                new { controller = "PayPalPlusPayment", action = "CancelOrder" });
 
             
-            routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.Route5", "Plugins/PaymentPayPalPlus/Route5",
-                new { controller = "PaymentPayPalPlus", action = "Route5" });
+            routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.CancelRecurringPayment", PluginLog.SystemName + "/Callback",
+                new { controller = "PayPalPlusPayment", action = "CancelRecurringPayment" });
+
+            routeBuilder.MapRoute("Plugin.Payments.PayPalPlus.ConfirmRecurringPayment", PluginLog.SystemName + "/{guid}",
+                new { controller = "PayPalPlusPayment", action = "ConfirmRecurringPayment" });
         }
 
         

@@ -18,7 +18,6 @@ using Nop.Services.Payments;
 using Nop.Services.Configuration;
 using PayPal;
 using PayPal.Api;
-using System.Net;
 using Nop.Web.Framework.Infrastructure;
 using System.Globalization;
 
@@ -108,7 +107,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
             //set status to Pending until we receive payment (IPN) notification 
             result.NewPaymentStatus = PaymentStatus.Pending;
 
-            var payPalPaymentResult = _httpContextAccessor.HttpContext.Session.Get<PayPalPaymentResult>(PayPalPlusHelper.PayPalPaymentResultKey);
+            var payPalPaymentResult = _httpContextAccessor.HttpContext.Session.Get<PayPalPaymentResult>(PaypalHelper.PayPalPaymentResultKey);
 
             if (payPalPaymentResult == null)
                 return result;
@@ -174,7 +173,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         /// <returns>View component name</returns>
         public string GetPublicViewComponentName()
         {
-            return "PayPalPlusPaymentInfo";
+            return "PaymentPayPalPlus";
         }
 
         #endregion
@@ -281,7 +280,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         /// <returns>View component name</returns>
         public string GetWidgetViewComponentName(string widgetZone)
         {
-            return "PayPalPlus";
+            return "PaymentPayPalPlusLibrary";
         }
 
         /// <summary>
@@ -290,7 +289,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         /// <returns>URL of configuration page</returns>
         public override string GetConfigurationPageUrl()
         {
-            return _webHelper.GetStoreLocation() + "Admin/PayPalPlus/Configure";
+            return _webHelper.GetStoreLocation() + "Admin/PayPalPlusSettings/Configure";
         }
 
         /// <summary>
@@ -520,7 +519,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
             var result = new ProcessPaymentResult();
             result.NewPaymentStatus = PaymentStatus.Pending;
 
-            var payPalPaymentResult = _httpContextAccessor.HttpContext.Session.Get<PayPalPaymentResult>(PayPalPlusHelper.PayPalPaymentResultKey);
+            var payPalPaymentResult = _httpContextAccessor.HttpContext.Session.Get<PayPalPaymentResult>(PaypalHelper.PayPalPaymentResultKey);
 
             if (payPalPaymentResult == null)
                 return result;

@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Components
 
         protected string GetViewName(string viewname)
         {
-            return $"Views/PaymentPayPalPlus/{viewname}.cshtml";
+            return $"{PluginLog.ViewPath}{viewname}.cshtml";
         }
 
         private void GetCartTotal(IList<Nop.Core.Domain.Orders.ShoppingCartItem> cart, out decimal? cartTotal)

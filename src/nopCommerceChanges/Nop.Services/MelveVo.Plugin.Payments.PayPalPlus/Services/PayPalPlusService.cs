@@ -24,19 +24,19 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
       /// <returns>Payment request</returns>
       public PayPalPaymentResult CreateRecurringPayment(PayPalPaymentRequest processPaymentRequest)
       {
-         var result = new PayPalPaymentResult { OrderNumber = processPaymentRequest.OrderGuid };
+         var result = new PayPalPaymentResult { OrderGuid = processPaymentRequest.OrderGuid };
 
          //Check existing customer
-         var customer = Ee6OATyct6.GetCustomerById(processPaymentRequest.CustomerId);
+         var customer = _customerService.GetCustomerById(processPaymentRequest.CustomerId);
          if (customer == null)
             throw new Exception("FailureRetrieving");
 
          //Check existing store
-         if (Gv4O7iSAs0.GetStoreById(processPaymentRequest.StoreId, true) == null)
+         if (_storeService.GetStoreById(processPaymentRequest.StoreId, true) == null)
             throw new Exception("FailureRetrievingStore");
 
          //Get store specific currency
-         var currency = j8uOGaZV4S.GetCurrencyById(SfcOM2N36B.PrimaryStoreCurrencyId, true);
+         var currency = _currencyService.GetCurrencyById(_currencySettings.PrimaryStoreCurrencyId, true);
 
          //Get store specific shopping cart items
          var shoppingCartItems = customer.ShoppingCartItems
@@ -47,8 +47,8 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             throw new Exception("MakePurchases");
 
          //Get payment PayPal Plus settings
-         var config = QcLOUIkWL8.LoadSetting<PayPalPlusPaymentSettings>(processPaymentRequest.StoreId);
-         if (string.IsNullOrEmpty(config.AccessToken))
+         var config = _settingService.LoadSetting<PayPalPlusPaymentSettings>(processPaymentRequest.StoreId);
+         if (string.IsNullOrEmpty(config.ClientId))
          {
             result.AddError("PayPal Plus is not configured");
             return result;
@@ -57,16 +57,15 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
          try
          {
             //Create payemnt
-            var apiContext = config.CreateApiContext();
-            apiContext.AccessToken = config.AccessToken;
+            var apiContext = PaypalHelper.GetApiContext(config);
 
             var items = GetItems(shoppingCartItems, customer, processPaymentRequest.StoreId, currency.CurrencyCode);
             GetAmountDetails(processPaymentRequest, shoppingCartItems, items);
-            result.Total = processPaymentRequest.Total;
+            result.OrderTotal = processPaymentRequest.OrderTotal;
 
-            var storeLocation = Y3bOwvTLAw.GetStoreLocation(FvLOyXFDPx.CurrentStore.SslEnabled);
-            var returnUrl = $"{storeLocation}{PayPalPlusPluginDefaults.SystemName}/{result.OrderNumber}";
-            var cancelUrl = $"{storeLocation}{PayPalPlusPluginDefaults.SystemName}/Callback";
+            var storeLocation = _webHelper.GetStoreLocation(_storeContext.CurrentStore.SslEnabled);
+            var returnUrl = $"{storeLocation}{PluginLog.SystemName}/{result.OrderGuid}";
+            var cancelUrl = $"{storeLocation}{PluginLog.SystemName}/Callback";
 
             //Create the plan
             var newPlan = new Plan
@@ -78,7 +77,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                //Set merchant preferences
                merchant_preferences = new MerchantPreferences
                {
-                  setup_fee = new Currency { currency = currency?.CurrencyCode, value = result.Total.ToString("N", CultureInfo.InvariantCulture) },
+                  setup_fee = new Currency { currency = currency?.CurrencyCode, value = result.OrderTotal.ToString("N", CultureInfo.InvariantCulture) },
                   cancel_url = cancelUrl,
                   return_url = returnUrl,
                   max_fail_attempts = "K"
@@ -94,7 +93,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                      frequency_interval = processPaymentRequest.RecurringCycleLength.ToString(),
                      frequency = Convert.ToString(processPaymentRequest.RecurringCyclePeriod).TrimEnd('s'),
                      cycles = (processPaymentRequest.RecurringTotalCycles - 1).ToString(),
-                     amount = new Currency { currency = currency?.CurrencyCode, value = result.Total.ToString("N", CultureInfo.InvariantCulture) }
+                     amount = new Currency { currency = currency?.CurrencyCode, value = result.OrderTotal.ToString("N", CultureInfo.InvariantCulture) }
                   }
                }
             };
@@ -145,10 +144,10 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                      billing_address = billingAddress == null ? null : new Address
                      {
                         country_code = GetCountryCode(billingAddress),
-                        state = GetStateProvinceCode(billingAddress),
+                        state = GetStateCode(billingAddress),
                         city = billingAddress.City,
-                        line1 = TruncateString(billingAddress.Address1, 100),
-                        line2 = TruncateString(billingAddress.Address2, 100),
+                        line1 = Truncate(billingAddress.Address1, 100),
+                        line2 = Truncate(billingAddress.Address2, 100),
                         phone = GetPhoneNumber(billingAddress.PhoneNumber),
                         postal_code = billingAddress.ZipPostalCode
                      },
@@ -160,10 +159,10 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                shipping_address = shippingAddress == null ? null : new ShippingAddress
                {
                   country_code = GetCountryCode(shippingAddress),
-                  state = GetStateProvinceCode(shippingAddress),
+                  state = GetStateCode(shippingAddress),
                   city = shippingAddress.City,
-                  line1 = TruncateString(shippingAddress.Address1, 100),
-                  line2 = TruncateString(shippingAddress.Address2, 100),
+                  line1 = Truncate(shippingAddress.Address1, 100),
+                  line2 = Truncate(shippingAddress.Address2, 100),
                   phone = GetPhoneNumber(shippingAddress.PhoneNumber),
                   postal_code = shippingAddress.ZipPostalCode
                },
@@ -176,14 +175,14 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             //Create the agreement
             var createdAgreement = newAgreement.Create(apiContext);
 
-            if (nFsOkDDWXN)
-               LogError($"Agreement: {createdAgreement.ConvertToJson()}");
+            if (_logEnabled)
+               LogMessage($"Agreement: {createdAgreement.ConvertToJson()}");
 
-            result.DirectPaymentUrl = createdAgreement.GetApprovalUrl();
+            result.ApprovalUrl = createdAgreement.GetApprovalUrl();
             result.Token = createdAgreement.token;
 
-            if (nFsOkDDWXN)
-               LogError($"Recurring payment created. Approval url: {result.DirectPaymentUrl}, token: {result.Token}");
+            if (_logEnabled)
+               LogMessage($"Recurring payment created. Approval url: {result.ApprovalUrl}, token: {result.Token}");
          }
          catch (PayPalException exc)
          {
@@ -201,19 +200,19 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             if (result.Success)
                result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
 
-            if (nFsOkDDWXN)
+            if (_logEnabled)
             {
                var stringBuilder = new StringBuilder();
                stringBuilder.Append($"{Environment.NewLine}Details: ");
                foreach (string message in result.Errors)
                   stringBuilder.Append($"{message} ");
 
-               LogError(stringBuilder.ToString());
+               LogMessage(stringBuilder.ToString());
             }
          }
          catch (Exception exc)
          {
-            LogError($"Error creating recurring payment. {exc.Message}");
+            LogMessage($"Error creating recurring payment. {exc.Message}");
 
             result.AddError(GetExceptionDetail(exc));
          }
