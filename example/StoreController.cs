@@ -80,7 +80,7 @@ public class StoreController : Controller
     {
         ViewData["Admin"] = true;
         ViewData["RecurringPayment"] = _orderService.SearchRecurringPayments(initialOrderId: id).FirstOrDefault();
-        return View(_orderService.GetOrderById(id));
+        return View("Order", _orderService.GetOrderById(id));
     }
 
     /// <summary>Admin order actions: capture, void, refund (full, or partial with an amount), cancelrecurring.</summary>

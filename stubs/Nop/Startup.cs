@@ -87,6 +87,14 @@ namespace Nop.Web.Framework.Infrastructure
         {
             EngineContext.Current = new NopEngine(app.Services.GetAutofacRoot());
             app.UseSession();
+            // the plugin reads request bodies synchronously, as the ASP.NET Core of nopCommerce 4.1 allowed
+            app.Use((context, next) =>
+            {
+                var bodyControl = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpBodyControlFeature>();
+                if (bodyControl != null)
+                    bodyControl.AllowSynchronousIO = true;
+                return next();
+            });
             app.UseMvc(routes =>
             {
                 foreach (var provider in new PluginTypeFinder(pluginAssembly).FindClassesOfType<IRouteProvider>()
