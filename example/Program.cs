@@ -25,22 +25,22 @@ app.Run();
 // one store, currency, language, customer and two products
 static void Seed(ILifetimeScope root)
 {
-    root.Resolve<IRepository<Store>>().Insert(new Store { Name = "Example store", Url = "http://127.0.0.1:5000/" });
-    root.Resolve<IRepository<Currency>>().Insert(new Currency { Name = "Euro", CurrencyCode = "EUR" });
+    root.Resolve<MemoryRepository<Store>>().Insert(new Store { Url = "http://127.0.0.1:5000/" });
+    root.Resolve<MemoryRepository<Currency>>().Insert(new Currency { CurrencyCode = "EUR" });
     root.Resolve<SettingService>().SaveSetting(new CurrencySettings { PrimaryStoreCurrencyId = 1 });
-    root.Resolve<IRepository<Language>>().Insert(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en" });
-    var resources = root.Resolve<IRepository<LocaleStringResource>>();
+    root.Resolve<MemoryRepository<Language>>().Insert(new Language { LanguageCulture = "en-US" });
+    var resources = root.Resolve<MemoryRepository<LocaleStringResource>>();
     resources.Insert(new LocaleStringResource { LanguageId = 1, ResourceName = "Admin.Plugins.Saved", ResourceValue = "The plugin settings have been saved." });
     resources.Insert(new LocaleStringResource { LanguageId = 1, ResourceName = "Checkout.PaymentError", ResourceValue = "Payment error" });
     Address NewAddress() => new Address
     {
         FirstName = "Max", LastName = "Mustermann", Email = "max@example.com", CountryId = 1,
-        Country = new Country { Id = 1, Name = "Germany", TwoLetterIsoCode = "DE" },
-        StateProvince = new StateProvince { Name = "Berlin", Abbreviation = "BE" },
+        Country = new Country { Id = 1, TwoLetterIsoCode = "DE" },
+        StateProvince = new StateProvince { Abbreviation = "BE" },
         City = "Berlin", Address1 = "Unter den Linden 1", ZipPostalCode = "10117", PhoneNumber = "+49 30 1234567"
     };
-    root.Resolve<IRepository<Customer>>().Insert(new Customer { Email = "max@example.com", IsRegistered = true, BillingAddress = NewAddress(), ShippingAddress = NewAddress() });
-    var products = root.Resolve<IRepository<Product>>();
+    root.Resolve<MemoryRepository<Customer>>().Insert(new Customer { IsRegistered = true, BillingAddress = NewAddress(), ShippingAddress = NewAddress() });
+    var products = root.Resolve<MemoryRepository<Product>>();
     products.Insert(new Product { Name = "PayPal mug", Sku = "MUG-1", Price = 12.50m, IsShipEnabled = true });
     products.Insert(new Product
     {

@@ -129,7 +129,6 @@ namespace Nop.Core.Data
     public interface IRepository<T> where T : BaseEntity
     {
         IQueryable<T> Table { get; }
-        void Insert(T entity);
         void Delete(T entity);
     }
 
@@ -157,8 +156,6 @@ namespace Nop.Core.Plugins
     public class PluginDescriptor
     {
         public string SystemName { get; set; }
-        public string FriendlyName { get; set; }
-        public string Version { get; set; }
         public bool Installed { get; set; }
     }
 

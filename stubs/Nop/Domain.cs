@@ -11,7 +11,6 @@ namespace Nop.Core.Domain.Stores
 {
     public class Store : BaseEntity
     {
-        public string Name { get; set; }
         public string Url { get; set; }
         public bool SslEnabled { get; set; }
     }
@@ -21,9 +20,7 @@ namespace Nop.Core.Domain.Localization
 {
     public class Language : BaseEntity
     {
-        public string Name { get; set; }
         public string LanguageCulture { get; set; }
-        public string UniqueSeoCode { get; set; }
     }
 
     public class LocaleStringResource : BaseEntity
@@ -38,19 +35,16 @@ namespace Nop.Core.Domain.Directory
 {
     public class Currency : BaseEntity
     {
-        public string Name { get; set; }
         public string CurrencyCode { get; set; }
     }
 
     public class Country : BaseEntity
     {
-        public string Name { get; set; }
         public string TwoLetterIsoCode { get; set; }
     }
 
     public class StateProvince : BaseEntity
     {
-        public string Name { get; set; }
         public string Abbreviation { get; set; }
     }
 
@@ -95,8 +89,6 @@ namespace Nop.Core.Domain.Customers
 {
     public class Customer : BaseEntity
     {
-        public Guid CustomerGuid { get; set; } = Guid.NewGuid();
-        public string Email { get; set; }
         public bool IsRegistered { get; set; }
         public Address BillingAddress { get; set; }
         public Address ShippingAddress { get; set; }
@@ -130,7 +122,7 @@ namespace Nop.Core.Domain.Catalog
 
 namespace Nop.Core.Domain.Orders
 {
-    public enum ShoppingCartType { ShoppingCart = 1, Wishlist = 2 }
+    public enum ShoppingCartType { ShoppingCart = 1 }
 
     public class ShoppingCartItem : BaseEntity
     {

@@ -165,7 +165,7 @@ namespace Nop.Services
         public IList<string> Refund(Order order, decimal? amountToRefund)
         {
             var amount = amountToRefund ?? order.OrderTotal - order.RefundedAmount;
-            var result = Method(order).Refund(new RefundPaymentRequest { Order = order, AmountToRefund = amount, IsPartialRefund = amountToRefund.HasValue });
+            var result = Method(order).Refund(new RefundPaymentRequest { Order = order, AmountToRefund = amount });
             return Apply(order, result, () =>
             {
                 order.RefundedAmount += amount;

@@ -146,10 +146,10 @@ namespace Nop.Services
 
     public class LocalizationService : ILocalizationService, ILanguageService
     {
-        private readonly IRepository<LocaleStringResource> _resources;
+        private readonly MemoryRepository<LocaleStringResource> _resources;
         private readonly IRepository<Language> _languages;
         private readonly IWorkContext _workContext;
-        public LocalizationService(IRepository<LocaleStringResource> resources, IRepository<Language> languages, IWorkContext workContext)
+        public LocalizationService(MemoryRepository<LocaleStringResource> resources, IRepository<Language> languages, IWorkContext workContext)
         {
             _resources = resources; _languages = languages; _workContext = workContext;
         }
@@ -271,9 +271,9 @@ namespace Nop.Services
 
     public class OrderService : IOrderService
     {
-        private readonly IRepository<Order> _orders;
-        private readonly IRepository<RecurringPayment> _recurringPayments;
-        public OrderService(IRepository<Order> orders, IRepository<RecurringPayment> recurringPayments) { _orders = orders; _recurringPayments = recurringPayments; }
+        private readonly MemoryRepository<Order> _orders;
+        private readonly MemoryRepository<RecurringPayment> _recurringPayments;
+        public OrderService(MemoryRepository<Order> orders, MemoryRepository<RecurringPayment> recurringPayments) { _orders = orders; _recurringPayments = recurringPayments; }
 
         public Order GetOrderById(int orderId) => _orders.Table.FirstOrDefault(o => o.Id == orderId);
         public Order GetOrderByGuid(Guid orderGuid) => _orders.Table.FirstOrDefault(o => o.OrderGuid == orderGuid);

@@ -153,10 +153,7 @@ namespace Nop.Services.Tax
 
 namespace Nop.Services.Discounts
 {
-    public class DiscountForCaching
-    {
-        public int Id { get; set; }
-    }
+    public class DiscountForCaching { }
 }
 
 namespace Nop.Services.Cms
@@ -170,10 +167,7 @@ namespace Nop.Services.Cms
 
 namespace Nop.Services.Orders
 {
-    public class AppliedGiftCard
-    {
-        public decimal AmountCanBeUsed { get; set; }
-    }
+    public class AppliedGiftCard { }
 
     public class PlaceOrderResult
     {
@@ -190,7 +184,6 @@ namespace Nop.Services.Orders
 
     public interface IOrderService
     {
-        Order GetOrderById(int orderId);
         Order GetOrderByGuid(Guid orderGuid);
         IList<Order> GetOrdersByIds(int[] orderIds);
         void UpdateOrder(Order order);
@@ -223,9 +216,9 @@ namespace Nop.Services.Orders
 
 namespace Nop.Services.Payments
 {
-    public enum RecurringPaymentType { NotSupported = 0, Manual = 10, Automatic = 20 }
+    public enum RecurringPaymentType { Automatic = 20 }
 
-    public enum PaymentMethodType { Unknown = 0, Standard = 10, Redirection = 15, Button = 20 }
+    public enum PaymentMethodType { Standard = 10 }
 
     public class ProcessPaymentRequest
     {
@@ -282,7 +275,6 @@ namespace Nop.Services.Payments
     {
         public Order Order { get; set; }
         public decimal AmountToRefund { get; set; }
-        public bool IsPartialRefund { get; set; }
     }
 
     public class RefundPaymentResult : PaymentResult

@@ -38,9 +38,9 @@ namespace Nop.Web.Framework.Infrastructure
         {
             var folder = new NopFileProvider().MapPath("~/Plugins");
             return Directory.GetFiles(folder, "plugin.json", SearchOption.AllDirectories)
-                .Select(path => JsonConvert.DeserializeAnonymousType(File.ReadAllText(path), new { SystemName = "", FriendlyName = "", Version = "", FileName = "" }))
+                .Select(path => JsonConvert.DeserializeAnonymousType(File.ReadAllText(path), new { SystemName = "", FileName = "" }))
                 .Where(d => d.FileName == Path.GetFileName(pluginAssembly.Location))
-                .Select(d => new PluginDescriptor { SystemName = d.SystemName, FriendlyName = d.FriendlyName, Version = d.Version })
+                .Select(d => new PluginDescriptor { SystemName = d.SystemName })
                 .Single();
         }
 
@@ -61,7 +61,8 @@ namespace Nop.Web.Framework.Infrastructure
             builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
             builder.Host.ConfigureContainer<ContainerBuilder>((_, container) =>
             {
-                container.RegisterGeneric(typeof(MemoryRepository<>)).As(typeof(IRepository<>)).SingleInstance();
+                container.RegisterGeneric(typeof(MemoryRepository<>)).SingleInstance();
+                container.RegisterGeneric((c, types) => c.Resolve(typeof(MemoryRepository<>).MakeGenericType(types))).As(typeof(IRepository<>));
                 container.RegisterInstance(new ConcurrentDictionary<string, object>());
                 container.RegisterType<SettingService>().AsSelf().AsImplementedInterfaces().SingleInstance();
                 container.RegisterType<Logger>().AsSelf().AsImplementedInterfaces().SingleInstance();

@@ -59,7 +59,7 @@ namespace PayPal.Api
         protected string GetLink(string rel) => links?.FirstOrDefault(l => l.rel == rel)?.href;
     }
 
-    public class Links { public string href { get; set; } public string rel { get; set; } public string method { get; set; } }
+    public class Links { public string href { get; set; } public string rel { get; set; } }
 
     public class Error : PayPalSerializableObject
     {
@@ -77,10 +77,8 @@ namespace PayPal.Api
     {
         public string subtotal { get; set; }
         public string shipping { get; set; }
-        public string tax { get; set; }
         public string handling_fee { get; set; }
         public string shipping_discount { get; set; }
-        public string insurance { get; set; }
     }
 
     public class Amount { public string currency { get; set; } public string total { get; set; } public Details details { get; set; } }
@@ -114,7 +112,6 @@ namespace PayPal.Api
         public string email { get; set; }
         public string first_name { get; set; }
         public string last_name { get; set; }
-        public string payer_id { get; set; }
         public Address billing_address { get; set; }
     }
 
@@ -163,7 +160,6 @@ namespace PayPal.Api
         public Amount amount { get; set; }
         public string invoice_number { get; set; }
         public string billing_agreement_id { get; set; }
-        public string parent_payment { get; set; }
         public FmfDetails fmf_details { get; set; }
         public ProcessorResponse processor_response { get; set; }
         public Currency transaction_fee { get; set; }
@@ -174,7 +170,6 @@ namespace PayPal.Api
     public class Authorization : PayPalResource
     {
         public Amount amount { get; set; }
-        public string parent_payment { get; set; }
         public FmfDetails fmf_details { get; set; }
 
         public static Authorization Get(APIContext apiContext, string authorizationId) => PayPalService.Get<Authorization>(apiContext, authorizationId);
@@ -186,7 +181,6 @@ namespace PayPal.Api
     {
         public Amount amount { get; set; }
         public bool is_final_capture { get; set; }
-        public string parent_payment { get; set; }
 
         public static Capture Get(APIContext apiContext, string captureId) => PayPalService.Get<Capture>(apiContext, captureId);
         public static Refund Refund(APIContext apiContext, string captureId, Refund refund) => PayPalService.RefundCapture(apiContext, captureId, refund);
@@ -195,7 +189,6 @@ namespace PayPal.Api
     public class Refund : PayPalResource
     {
         public Amount amount { get; set; }
-        public string capture_id { get; set; }
     }
 
     public class MerchantPreferences
@@ -269,7 +262,6 @@ namespace PayPal.Api
 
     public class WebhookEvent : PayPalResource
     {
-        public string event_type { get; set; }
         public string resource_type { get; set; }
         public string summary { get; set; }
         public object resource { get; set; }

@@ -20,6 +20,7 @@ namespace PayPal.Api
         // resources by id, each kept as its JSON so that callers only ever hold copies
         private static readonly ConcurrentDictionary<string, string> Resources = new ConcurrentDictionary<string, string>();
         private static readonly ConcurrentDictionary<string, string> PayerIds = new ConcurrentDictionary<string, string>();
+        private static readonly ConcurrentDictionary<string, decimal> Refunded = new ConcurrentDictionary<string, decimal>();
         private static readonly object Sync = new object();
 
         #region Plumbing
@@ -120,8 +121,8 @@ namespace PayPal.Api
                     continue;
                 var details = amount.details;
                 var subtotal = Money(details.subtotal, "transactions.amount.details.subtotal");
-                var sum = subtotal + Money(details.shipping, "shipping") + Money(details.tax, "tax") + Money(details.handling_fee, "handling_fee")
-                          + Money(details.insurance, "insurance") - Money(details.shipping_discount, "shipping_discount");
+                var sum = subtotal + Money(details.shipping, "shipping") + Money(details.handling_fee, "handling_fee")
+                          - Money(details.shipping_discount, "shipping_discount");
                 if (sum != total)
                     throw Invalid(Issue("transactions.amount", "Transaction amount details (subtotal, tax, shipping) must add up to specified amount total"));
                 var items = transaction.item_list?.items;
@@ -144,10 +145,8 @@ namespace PayPal.Api
             var separator = created.redirect_urls.return_url.Contains("?") ? "&" : "?";
             created.links = new List<Links>
             {
-                new Links { rel = "self", method = "GET", href = "/v1/payments/payment/" + created.id },
                 // the buyer's approval at PayPal ends in this redirect back to the shop
-                new Links { rel = "approval_url", method = "REDIRECT", href = $"{created.redirect_urls.return_url}{separator}paymentId={created.id}&token={token}&PayerID={payerId}" },
-                new Links { rel = "execute", method = "POST", href = $"/v1/payments/payment/{created.id}/execute" }
+                new Links { rel = "approval_url", href = $"{created.redirect_urls.return_url}{separator}paymentId={created.id}&token={token}&PayerID={payerId}" }
             };
             return Save(created);
         }
@@ -162,15 +161,13 @@ namespace PayPal.Api
                 payment.state = "approved";
                 payment.payer ??= new Payer();
                 payment.payer.status = "VERIFIED";
-                payment.payer.payer_info ??= new PayerInfo();
-                payment.payer.payer_info.payer_id = execution.payer_id;
                 foreach (var transaction in payment.transactions)
                 {
                     var related = new RelatedResources();
                     if (payment.intent == "authorize")
-                        related.authorization = Save(new Authorization { id = NewId(""), state = "authorized", amount = transaction.amount, parent_payment = payment.id });
+                        related.authorization = Save(new Authorization { id = NewId(""), state = "authorized", amount = transaction.amount });
                     else
-                        related.sale = Save(new Sale { id = NewId(""), state = "completed", amount = transaction.amount, invoice_number = transaction.invoice_number, parent_payment = payment.id });
+                        related.sale = Save(new Sale { id = NewId(""), state = "completed", amount = transaction.amount, invoice_number = transaction.invoice_number });
                     transaction.related_resources = new List<RelatedResources> { related };
                 }
                 return Save(payment);
@@ -189,7 +186,7 @@ namespace PayPal.Api
                     throw Invalid(Issue("amount.total", "Amount exceeds the authorized amount"));
                 authorization.state = "captured";
                 Save(authorization);
-                return Save(new Capture { id = NewId(""), state = "completed", amount = new Amount { currency = capture.amount.currency, total = capture.amount.total }, is_final_capture = capture.is_final_capture, parent_payment = authorization.parent_payment });
+                return Save(new Capture { id = NewId(""), state = "completed", amount = new Amount { currency = capture.amount.currency, total = capture.amount.total }, is_final_capture = capture.is_final_capture });
             }
         }
 
@@ -210,8 +207,7 @@ namespace PayPal.Api
             {
                 var capture = Get<Capture>(context, captureId);
                 RequireState(capture, "completed", "partially_refunded");
-                var refunded = Resources.Where(r => r.Key.StartsWith("Refund:")).Select(r => JsonConvert.DeserializeObject<Refund>(r.Value))
-                    .Where(r => r.capture_id == captureId).Sum(r => Money(r.amount.total, "amount.total"));
+                var refunded = Refunded.GetValueOrDefault(captureId);
                 var left = Money(capture.amount.total, "amount.total") - refunded;
                 var amount = refund?.amount == null ? left : Money(refund.amount.total, "amount.total");
                 if (refund?.amount != null && refund.amount.currency != capture.amount.currency)
@@ -219,8 +215,9 @@ namespace PayPal.Api
                 if (amount <= 0 || amount > left)
                     throw Fail(400, "REFUND_EXCEEDED_TRANSACTION_AMOUNT", "Refund amount exceeded transaction amount.");
                 capture.state = amount == left ? "refunded" : "partially_refunded";
+                Refunded[captureId] = refunded + amount;
                 Save(capture);
-                return Save(new Refund { id = NewId(""), state = "completed", capture_id = captureId, amount = new Amount { currency = capture.amount.currency, total = Format(amount) } });
+                return Save(new Refund { id = NewId(""), state = "completed", amount = new Amount { currency = capture.amount.currency, total = Format(amount) } });
             }
         }
 
@@ -273,8 +270,7 @@ namespace PayPal.Api
             created.links = new List<Links>
             {
                 // the buyer's approval at PayPal ends in this redirect back to the shop
-                new Links { rel = "approval_url", method = "REDIRECT", href = plan.merchant_preferences.return_url + "?token=" + created.token },
-                new Links { rel = "execute", method = "POST", href = $"/v1/payments/billing-agreements/{created.token}/agreement-execute" }
+                new Links { rel = "approval_url", href = plan.merchant_preferences.return_url + "?token=" + created.token }
             };
             return Save(created);
         }
