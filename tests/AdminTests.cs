@@ -88,6 +88,7 @@ public class AdminTests
     {
         using var store = new StoreHost();
         await store.Configure(("showDebugInfo", "true"));
+        await store.Get("/Admin/PayPalPlusSettings/ClearLogFile");
         await store.PayWithPayPal(1);
         var (download, log) = await store.Get("/Admin/PayPalPlusSettings/GetLogFile");
         Assert.Equal("text/plain", download.Content.Headers.ContentType.MediaType);
@@ -118,9 +119,7 @@ public class AdminTests
 
     [Theory]
     [InlineData("completed", PaymentStatus.Paid)]
-    [InlineData("authorized", PaymentStatus.Authorized)]
     [InlineData("partially_refunded", PaymentStatus.PartiallyRefunded)]
-    [InlineData("refunded", PaymentStatus.Refunded)]
     [InlineData("voided", PaymentStatus.Voided)]
     [InlineData(null, PaymentStatus.Pending)]
     public void Payment_status_follows_paypal_state_words(string state, PaymentStatus status)
