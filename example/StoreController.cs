@@ -62,6 +62,8 @@ public class StoreController : Controller
     public IActionResult PaymentInfo([FromServices] IEnumerable<IPaymentMethod> paymentMethods, [FromServices] IEnumerable<IWidgetPlugin> widgets,
         [FromServices] PaymentService paymentService, [FromServices] WidgetSettings widgetSettings)
     {
+        if (!Cart.Any())
+            return RedirectToRoute("ShoppingCart");
         var paymentMethod = paymentMethods.First();
         _entities.SaveAttribute(_workContext.CurrentCustomer, NopCustomerDefaults.SelectedPaymentMethodAttribute, paymentMethod.PluginDescriptor.SystemName, _storeContext.CurrentStore.Id);
         ViewData["PaymentMethod"] = paymentService.LoadActivePaymentMethod(paymentMethod.PluginDescriptor.SystemName);
