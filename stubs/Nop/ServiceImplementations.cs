@@ -182,11 +182,13 @@ namespace Nop.Services
         public IList<Store> GetAllStores(bool loadCacheableCopy = true) => _stores.Table.ToList();
         public Store GetStoreById(int storeId, bool loadCacheableCopy = true) => _stores.Table.FirstOrDefault(s => s.Id == storeId);
 
+        private static string AttributeKey(BaseEntity entity, string key, int storeId) => $"{entity.GetType().Name}|{entity.Id}|{key}|{storeId}";
+
         public void SaveAttribute<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0) =>
-            _attributes[$"{entity.GetType().Name}|{entity.Id}|{key}|{storeId}"] = value;
+            _attributes[AttributeKey(entity, key, storeId)] = value;
 
         public TPropType GetAttribute<TPropType>(BaseEntity entity, string key, int storeId = 0) =>
-            _attributes.TryGetValue($"{entity.GetType().Name}|{entity.Id}|{key}|{storeId}", out var value) ? (TPropType)value : default;
+            _attributes.TryGetValue(AttributeKey(entity, key, storeId), out var value) ? (TPropType)value : default;
     }
 
     public class CatalogServices : IPriceCalculationService, ITaxService, IProductAttributeParser, IShoppingCartService

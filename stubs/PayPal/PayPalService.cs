@@ -33,6 +33,9 @@ namespace PayPal.Api
 
         private static ConnectionException Invalid(params ErrorDetails[] details) => Fail(400, "VALIDATION_ERROR", "Invalid request - see details", details);
 
+        private static ConnectionException Unauthenticated() =>
+            Fail(401, "AUTHENTICATION_FAILURE", "Authentication failed due to invalid authentication credentials or a missing Authorization header.");
+
         private static ErrorDetails Issue(string field, string issue) => new ErrorDetails { field = field, issue = issue };
 
         private static string NewId(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 20).ToUpperInvariant();
@@ -40,7 +43,7 @@ namespace PayPal.Api
         internal static string IssueToken(Dictionary<string, string> config)
         {
             if (config == null || string.IsNullOrEmpty(config.GetValueOrDefault("clientId")) || string.IsNullOrEmpty(config.GetValueOrDefault("clientSecret")))
-                throw Fail(401, "AUTHENTICATION_FAILURE", "Authentication failed due to invalid authentication credentials or a missing Authorization header.");
+                throw Unauthenticated();
             var token = "Bearer " + NewId("A21AA");
             Tokens[token] = true;
             return token;
@@ -49,7 +52,7 @@ namespace PayPal.Api
         private static void Authenticate(APIContext context)
         {
             if (context?.AccessToken == null || !Tokens.ContainsKey(context.AccessToken))
-                throw Fail(401, "AUTHENTICATION_FAILURE", "Authentication failed due to invalid authentication credentials or a missing Authorization header.");
+                throw Unauthenticated();
         }
 
         private static T Save<T>(T resource) where T : PayPalResource
@@ -247,7 +250,7 @@ namespace PayPal.Api
             {
                 if (patch.op != "replace" || patch.path != "/")
                     throw Invalid(Issue("path", "Only replace of / is supported"));
-                var state = Copy(patch.value is Plan p ? p : JsonConvert.DeserializeObject<Plan>(JsonConvert.SerializeObject(patch.value))).state;
+                var state = JsonConvert.DeserializeObject<Plan>(JsonConvert.SerializeObject(patch.value)).state;
                 if (state != null)
                     plan.state = state;
             }
