@@ -27,6 +27,20 @@ public class OrderActionTests
     }
 
     [Fact]
+    public async Task Partial_and_full_refund_of_an_order_paid_by_a_sale()
+    {
+        using var store = new StoreHost();
+        await store.Configure();
+        await store.PayWithPayPal(1);
+
+        var (_, page) = await Action(store, 1, "refund", "10");
+        Assert.Contains("<dd id=\"status\">PartiallyRefunded</dd>", page);
+        (_, page) = await Action(store, 1, "refund");
+        Assert.Contains("<dd id=\"status\">Refunded</dd>", page);
+        Assert.Equal("refunded", Sale.Get(store.PayPal, store.Order(1).CaptureTransactionId).state);
+    }
+
+    [Fact]
     public async Task Void_of_an_authorized_order()
     {
         using var store = new StoreHost();

@@ -165,6 +165,7 @@ namespace PayPal.Api
         public Currency transaction_fee { get; set; }
 
         public static Sale Get(APIContext apiContext, string saleId) => PayPalService.Get<Sale>(apiContext, saleId);
+        public static Refund Refund(APIContext apiContext, string saleId, Refund refund) => PayPalService.RefundTransaction<Sale>(apiContext, saleId, refund, sale => sale.amount);
     }
 
     public class Authorization : PayPalResource
@@ -183,7 +184,7 @@ namespace PayPal.Api
         public bool is_final_capture { get; set; }
 
         public static Capture Get(APIContext apiContext, string captureId) => PayPalService.Get<Capture>(apiContext, captureId);
-        public static Refund Refund(APIContext apiContext, string captureId, Refund refund) => PayPalService.RefundCapture(apiContext, captureId, refund);
+        public static Refund Refund(APIContext apiContext, string captureId, Refund refund) => PayPalService.RefundTransaction<Capture>(apiContext, captureId, refund, capture => capture.amount);
     }
 
     public class Refund : PayPalResource

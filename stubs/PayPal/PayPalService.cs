@@ -204,23 +204,24 @@ namespace PayPal.Api
             }
         }
 
-        internal static Refund RefundCapture(APIContext context, string captureId, Refund refund)
+        internal static Refund RefundTransaction<T>(APIContext context, string transactionId, Refund refund, Func<T, Amount> amountOf) where T : PayPalResource
         {
             lock (Sync)
             {
-                var capture = Get<Capture>(context, captureId);
-                RequireState(capture, "completed", "partially_refunded");
-                var refunded = Refunded.GetValueOrDefault(captureId);
-                var left = Money(capture.amount.total, "amount.total") - refunded;
+                var transaction = Get<T>(context, transactionId);
+                var paid = amountOf(transaction);
+                RequireState(transaction, "completed", "partially_refunded");
+                var refunded = Refunded.GetValueOrDefault(transactionId);
+                var left = Money(paid.total, "amount.total") - refunded;
                 var amount = refund?.amount == null ? left : Money(refund.amount.total, "amount.total");
-                if (refund?.amount != null && refund.amount.currency != capture.amount.currency)
-                    throw Invalid(Issue("amount.currency", "Currency does not match the capture"));
+                if (refund?.amount != null && refund.amount.currency != paid.currency)
+                    throw Invalid(Issue("amount.currency", "Currency does not match the transaction"));
                 if (amount <= 0 || amount > left)
                     throw Fail(400, "REFUND_EXCEEDED_TRANSACTION_AMOUNT", "Refund amount exceeded transaction amount.");
-                capture.state = amount == left ? "refunded" : "partially_refunded";
-                Refunded[captureId] = refunded + amount;
-                Save(capture);
-                return Save(new Refund { id = NewId(""), state = "completed", amount = new Amount { currency = capture.amount.currency, total = Format(amount) } });
+                transaction.state = amount == left ? "refunded" : "partially_refunded";
+                Refunded[transactionId] = refunded + amount;
+                Save(transaction);
+                return Save(new Refund { id = NewId(""), state = "completed", amount = new Amount { currency = paid.currency, total = Format(amount) } });
             }
         }
 

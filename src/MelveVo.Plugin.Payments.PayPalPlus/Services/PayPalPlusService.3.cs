@@ -211,6 +211,14 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                     }
                 };
 
+                //an order without an authorization was paid by a sale, which is refunded through the sale
+                if (string.IsNullOrEmpty(refundPaymentRequest.Order.AuthorizationTransactionId))
+                {
+                    Sale.Refund(apiContext, refundPaymentRequest.Order.CaptureTransactionId, refund);
+                    result.NewPaymentStatus = GetPaymentStatus(Sale.Get(apiContext, refundPaymentRequest.Order.CaptureTransactionId).state);
+                    return result;
+                }
+
                 Capture.Refund(apiContext, refundPaymentRequest.Order.CaptureTransactionId, refund);
 
                 //get the latest capture
