@@ -74,7 +74,8 @@ public class StoreController : Controller
     }
 
     [HttpGet("checkout/completed/{orderId:int}", Name = "CheckoutCompleted")]
-    public IActionResult Completed(int orderId) => View("Order", _orderService.GetOrderById(orderId));
+    public IActionResult Completed(int orderId) => _orderService.GetOrderById(orderId) is { } order && order.CustomerId == _workContext.CurrentCustomer.Id
+        ? View("Order", order) : RedirectToRoute("ShoppingCart");
 
     [AuthorizeAdmin]
     [HttpGet("Admin/Order/{id:int}")]

@@ -74,6 +74,9 @@ public class CheckoutTests
         Assert.Contains(order.OrderNotes, n => n.Note.StartsWith("Order placed. Payment: PAY-"));
         Assert.Contains("<dd id=\"status\">Paid</dd>", page);
         Assert.Empty(store.Resolve<Nop.Core.IWorkContext>().CurrentCustomer.ShoppingCartItems);
+
+        order.CustomerId++;
+        Assert.Equal("/cart", (await store.Get("/checkout/completed/1")).Response.RequestMessage.RequestUri.AbsolutePath);
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public class RecurringTests
         Assert.Equal("/checkout/completed/1", response.RequestMessage.RequestUri.AbsolutePath);
         var order = store.Order(1);
         var agreement = Agreement.Get(store.PayPal, order.SubscriptionTransactionId);
-        Assert.Equal(("Active", order.OrderGuid.ToString(), "ACTIVE"), (agreement.state, agreement.description, agreement.plan.state));
+        Assert.Equal(("Active", order.OrderGuid.ToString(), "ACTIVE", "FIXED"), (agreement.state, agreement.description, agreement.plan.state, agreement.plan.type));
         Assert.Equal(("Month", "1", "11", "20.00"), (agreement.plan.payment_definitions[0].frequency, agreement.plan.payment_definitions[0].frequency_interval,
             agreement.plan.payment_definitions[0].cycles, agreement.plan.payment_definitions[0].amount.value));
         Assert.Contains($"<dd id=\"subscription\">{agreement.id}</dd>", completed);

@@ -74,7 +74,6 @@ namespace Nop.Core.Domain.Common
     public class AddressSettings : ISettings
     {
         public bool CountryEnabled { get; set; } = true;
-        public bool CountyRequired { get; set; }
         public bool ZipPostalCodeEnabled { get; set; } = true;
         public bool ZipPostalCodeRequired { get; set; } = true;
     }

@@ -238,6 +238,12 @@ namespace PayPal.Api
                 throw Invalid(Issue("payment_definitions", "Required field missing"));
             if (string.IsNullOrEmpty(plan.merchant_preferences?.return_url) || string.IsNullOrEmpty(plan.merchant_preferences?.cancel_url))
                 throw Invalid(Issue("merchant_preferences", "Return and cancel urls are required"));
+            if (!int.TryParse(plan.merchant_preferences.max_fail_attempts ?? "0", out _))
+                throw Invalid(Issue("merchant_preferences.max_fail_attempts", "Value must be an integer"));
+            // a FIXED plan bills a number of regular cycles, an INFINITE one (cycles 0) bills until cancelled
+            if ((plan.type != "FIXED" && plan.type != "INFINITE")
+                || plan.payment_definitions.Any(d => d.type == "REGULAR" && (plan.type == "FIXED") != (int.TryParse(d.cycles, out var cycles) && cycles > 0)))
+                throw Invalid(Issue("type", "The plan type must be FIXED with cycles or INFINITE with cycles 0"));
             var created = Copy(plan);
             created.id = NewId("P-");
             created.state = "CREATED";

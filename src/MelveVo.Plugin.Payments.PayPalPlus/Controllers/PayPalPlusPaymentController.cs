@@ -188,7 +188,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
                 catch (Exception exc)
                 {
                     DebugLog(string.Format("PayPalPlus webhook validation error: {0}; {1}; {2}", exc.Message, exc.InnerException?.Message, exc.StackTrace));
-                    return Ok();
+                    return StatusCode(StatusCodes.Status500InternalServerError);
                 }
 
                 var webhookEvent = JsonFormatter.ConvertFromJson<WebhookEvent>(events);
@@ -515,7 +515,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
 
                 var errorMessage = new StringBuilder();
                 errorMessage.AppendLine(_localizationService.GetResource("PayPalPlus.UnknownError"));
-                foreach (var error in ppResult.Errors)
+                foreach (var error in placeOrderResult.Errors)
                 {
                     errorMessage.AppendLine(string.Format("Error: {0}", error));
                     errorModel.Warnings.Add(string.Format("{0}", error));
@@ -638,7 +638,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
 
             var errorMessage = new StringBuilder();
             errorMessage.AppendLine(_localizationService.GetResource("PayPalPlus.UnknownError"));
-            foreach (var error in ppResult.Errors)
+            foreach (var error in placeOrderResult.Errors)
             {
                 errorMessage.AppendLine(string.Format("Error: {0}", error));
                 model.Warnings.Add(string.Format("{0}", error));

@@ -234,6 +234,8 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
         [FormValueRequired("createwebhook")]
         public IActionResult GetWebhookId(ConfigurationModel model)
         {
+            if (!_permissionService.Authorize(StandardPermissionProvider.ManageSettings))
+                return AccessDeniedView();
             var storeId = this._storeContext.ActiveStoreScopeConfiguration;
             var settings = this._settingService.LoadSetting<PayPalPlusPaymentSettings>(storeId);
             settings.WebhookId = CreateWebHook(settings);

@@ -91,7 +91,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Components
             if (address == null)
                 return Content("");
 
-            if (_addressSettings.CountryEnabled && _addressSettings.CountyRequired && !address.CountryId.HasValue)
+            if (_addressSettings.CountryEnabled && !address.CountryId.HasValue)
                 return Content("");
 
             if (_addressSettings.ZipPostalCodeEnabled && _addressSettings.ZipPostalCodeRequired && string.IsNullOrWhiteSpace(address.ZipPostalCode))
@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Components
             }
 
             if (string.IsNullOrWhiteSpace(_shoppingCart.ApprovalUrl) && _shoppingCart.Warnings.Count == 0)
-                _shoppingCart.Warnings.Add(string.Format(_localizationService.GetResource("")));
+                _shoppingCart.Warnings.Add(string.Format(_localizationService.GetResource("PayPalPlus.NullApprovalUrl")));
 
             switch (_paypalPaymentSettings.APIMode)
             {

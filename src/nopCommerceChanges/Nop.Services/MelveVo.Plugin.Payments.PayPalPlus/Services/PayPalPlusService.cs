@@ -72,7 +72,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
             {
                name = processPaymentRequest.OrderGuid.ToString(),
                description = $"Subscription for order {processPaymentRequest.OrderGuid}",
-               type = "Infinite",
+               type = "FIXED",
 
                //Set merchant preferences
                merchant_preferences = new MerchantPreferences
@@ -80,7 +80,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                   setup_fee = new Currency { currency = currency?.CurrencyCode, value = result.OrderTotal.ToString("N", CultureInfo.InvariantCulture) },
                   cancel_url = cancelUrl,
                   return_url = returnUrl,
-                  max_fail_attempts = "K"
+                  max_fail_attempts = "0"
                },
 
                //Set payment definitions
