@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         /// <summary>
         /// The view of the PayPal PLUS library widget
         /// </summary>
-        public const string METHODNAME = "~/Views/PaymentPayPalPlus/PayPalPlusLibrary.cshtml";
+        public const string LibraryViewPath = "~/Views/PaymentPayPalPlus/PayPalPlusLibrary.cshtml";
         
         public string ClientId { get; set; }
         

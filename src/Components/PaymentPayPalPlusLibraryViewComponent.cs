@@ -5,11 +5,11 @@ using Nop.Web.Framework.Components;
 namespace MelveVo.Plugin.Payments.PayPalPlus.Components
 {
     [ViewComponent(Name = "PaymentPayPalPlusLibrary")]
-    public class PaymentPaymentPayPalPlusLibraryViewComponent : NopViewComponent
+    public class PaymentPayPalPlusLibraryViewComponent : NopViewComponent
     {
         private readonly PayPalPlusPaymentSettings _paypalPaymentSettings;
 
-        public PaymentPaymentPayPalPlusLibraryViewComponent(PayPalPlusPaymentSettings paypalPaymentSettings)
+        public PaymentPayPalPlusLibraryViewComponent(PayPalPlusPaymentSettings paypalPaymentSettings)
         {
             this._paypalPaymentSettings = paypalPaymentSettings;
         }
@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Components
 
             model.APIMode = _paypalPaymentSettings.APIMode;
             
-            return View(PayPalPlusPaymentSettings.METHODNAME, model);
+            return View(PayPalPlusPaymentSettings.LibraryViewPath, model);
         }
     }
 }

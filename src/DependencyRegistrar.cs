@@ -6,7 +6,7 @@ using Nop.Core.Infrastructure.DependencyManagement;
 
 namespace MelveVo.Plugin.Payments.PayPalPlus
 {
-    public class FeedPromotionDependencyRegistrar : IDependencyRegistrar
+    public class DependencyRegistrar : IDependencyRegistrar
     {
         public void Register(ContainerBuilder builder, ITypeFinder typeFinder, NopConfig config)
         {
