@@ -122,24 +122,24 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Components
                     break;
             }
 
-            var _shoppingCart = new PaymentInfoModel
+            var model = new PaymentInfoModel
             {
                 Language = language
             };
-            _shoppingCart.Mode = _paypalPaymentSettings.UseSandbox ? "sandbox" : "live";
-            _shoppingCart.Country = country;
-            _shoppingCart.APIMode = _paypalPaymentSettings.APIMode;
+            model.Mode = _paypalPaymentSettings.UseSandbox ? "sandbox" : "live";
+            model.Country = country;
+            model.APIMode = _paypalPaymentSettings.APIMode;
 
             if (_paypalPaymentSettings.APIMode != PayPalAPIMode.Germany && this._workContext.CurrentCustomer != null)
             {
                 var billingAddress = _workContext.CurrentCustomer.BillingAddress;
                 if (billingAddress != null)
                 {
-                    _shoppingCart.PayerEmail = billingAddress.Email?.FixIllegalJavaScriptChars();
-                    _shoppingCart.PayerFirstName = billingAddress.FirstName?.FixIllegalJavaScriptChars();
-                    _shoppingCart.PayerLastName = billingAddress.LastName?.FixIllegalJavaScriptChars();
-                    _shoppingCart.PayerPhone = billingAddress.PhoneNumber?.FixIllegalJavaScriptChars();
-                    _shoppingCart.PayerTaxId = "";
+                    model.PayerEmail = billingAddress.Email?.FixIllegalJavaScriptChars();
+                    model.PayerFirstName = billingAddress.FirstName?.FixIllegalJavaScriptChars();
+                    model.PayerLastName = billingAddress.LastName?.FixIllegalJavaScriptChars();
+                    model.PayerPhone = billingAddress.PhoneNumber?.FixIllegalJavaScriptChars();
+                    model.PayerTaxId = "";
                 }
             }
 
@@ -164,31 +164,31 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Components
 
                 if (paymentResult != null)
                 {
-                    _shoppingCart.ApprovalUrl = paymentResult.ApprovalUrl;
-                    _shoppingCart.PaymentId = paymentResult.PaymentId;
-                    _shoppingCart.PayPalTransactionId = paymentResult.TransactionId ?? paymentResult.Token;
+                    model.ApprovalUrl = paymentResult.ApprovalUrl;
+                    model.PaymentId = paymentResult.PaymentId;
+                    model.PayPalTransactionId = paymentResult.TransactionId ?? paymentResult.Token;
 
                     if (!paymentResult.Success)
                     {
                         foreach (var error in paymentResult.Errors)
-                            _shoppingCart.Warnings.Add(string.Format(_localizationService.GetResource("Address validation result - Exception"), error));
+                            model.Warnings.Add(string.Format(_localizationService.GetResource("Address validation result - Exception"), error));
                     }
                 }
             }
             catch (Exception exc)
             {
-                _shoppingCart.Warnings.Add(exc.Message);
+                model.Warnings.Add(exc.Message);
             }
 
-            if (string.IsNullOrWhiteSpace(_shoppingCart.ApprovalUrl) && _shoppingCart.Warnings.Count == 0)
-                _shoppingCart.Warnings.Add(string.Format(_localizationService.GetResource("PayPalPlus.NullApprovalUrl")));
+            if (string.IsNullOrWhiteSpace(model.ApprovalUrl) && model.Warnings.Count == 0)
+                model.Warnings.Add(string.Format(_localizationService.GetResource("PayPalPlus.NullApprovalUrl")));
 
             switch (_paypalPaymentSettings.APIMode)
             {
                 case PayPalAPIMode.Germany:
-                    return View(GetViewName("PayPalPlusRemotePayment"), _shoppingCart);
+                    return View(GetViewName("PayPalPlusRemotePayment"), model);
                 default:
-                    return View(GetViewName("PayPalPlusRemoteBrazil"), _shoppingCart);
+                    return View(GetViewName("PayPalPlusRemoteBrazil"), model);
             }
         }
     }

@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                     }
                 };
 
-                var baseUrl = _webHelperStoreLocation();
+                var baseUrl = GetStoreLocation();
                 var cancelUrl = string.Concat(baseUrl, "PayPalPlus/CancelPayment");
                 var returnUrl = string.Concat(baseUrl, "PayPalPlus/ConfirmPayment");
 
@@ -215,7 +215,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
 
         #region Utilities
 
-        private string _webHelperStoreLocation()
+        private string GetStoreLocation()
         {
             return _webHelper.GetStoreLocation(_storeContext.CurrentStore.SslEnabled);
         }
