@@ -298,7 +298,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         public override void Install()
         {
             //locales
-            new InstallLocaleResources("Plugin.Payments.PayPalPlus", false).Install();
+            new InstallLocaleResources(PluginLog.ResourceFile, false).Install();
 
             //settings
             var settings = new PayPalPlusPaymentSettings
@@ -330,7 +330,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus
         public override void Uninstall()
         {
             //locales
-            new InstallLocaleResources("Plugin.Payments.PayPalPlus", false).UnInstall("Plugins.Payment.PayPalStandard");
+            new InstallLocaleResources(PluginLog.ResourceFile, false).UnInstall("Plugins.Payment.PayPalStandard");
 
             var settings = _settingService.LoadSetting<PayPalPlusPaymentSettings>();
 

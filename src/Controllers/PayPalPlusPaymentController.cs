@@ -473,7 +473,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
                     OrderGuid = ppResult.OrderGuid
                 };
 
-                _httpContextAccessor.HttpContext.Session.Set("PayPalPlus.PaymentResult", ppResult);
+                _httpContextAccessor.HttpContext.Session.Set(PaypalHelper.PayPalPaymentResultKey, ppResult);
 
                 var billing = _workContext.CurrentCustomer.BillingAddress;
                 if (billing != null && !CommonHelper.IsValidEmail(billing.Email))
@@ -599,7 +599,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Controllers
                 OrderGuid = ppResult.OrderGuid
             };
 
-            _httpContextAccessor.HttpContext.Session.Set("PayPalPlus.PaymentResult", ppResult);
+            _httpContextAccessor.HttpContext.Session.Set(PaypalHelper.PayPalPaymentResultKey, ppResult);
 
             var placeOrderResult = _orderProcessingService.PlaceOrder(processPaymentRequest);
             if (placeOrderResult.Success)

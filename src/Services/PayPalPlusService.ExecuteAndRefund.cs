@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Payments.PayPalPlus.Services
                 if (_logEnabled)
                     LogMessage("Sandbox execution: " + payment.ConvertToJson());
 
-                var executedPayment = (Payment)payment.Execute(apiContext, paymentExecution);
+                var executedPayment = payment.Execute(apiContext, paymentExecution);
                 if (_logEnabled)
                     LogMessage("Executed payment: " + executedPayment.ConvertToJson());
 
