@@ -7,7 +7,7 @@ using Nop.Core.Domain.Payments;
 using Nop.Services;
 using PayPal.Api;
 
-/// <summary>Jobs 1-5 and 15: install, Configure, save, webhook, debug log, uninstall.</summary>
+/// <summary>Install, Configure, save, webhook, debug log, uninstall.</summary>
 public class AdminTests
 {
     private static string Resource(StoreHost store, string name) =>

@@ -1,7 +1,7 @@
 using Nop.Core.Domain.Payments;
 using PayPal.Api;
 
-/// <summary>Jobs 6-9 and 13: payment info, library widget, confirm, cancel, additional fee.</summary>
+/// <summary>Payment info, library widget, confirm, cancel, additional fee.</summary>
 public class CheckoutTests
 {
     private static Payment CreatedPayment(StoreHost store, string page) =>

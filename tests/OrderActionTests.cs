@@ -1,7 +1,7 @@
 using Nop.Core.Domain.Payments;
 using PayPal.Api;
 
-/// <summary>Job 11: capture, void and refund from the admin's order actions.</summary>
+/// <summary>Capture, void and refund from the admin's order actions.</summary>
 public class OrderActionTests
 {
     private static Task<(HttpResponseMessage Response, string Body)> Action(StoreHost store, int orderId, string operation, string amount = "") =>

@@ -2,7 +2,7 @@ using Nop.Core.Domain.Orders;
 using Nop.Services;
 using PayPal.Api;
 
-/// <summary>Jobs 10 and 12: recurring checkout and cancel of the recurring payment.</summary>
+/// <summary>Recurring checkout and cancel of the recurring payment.</summary>
 public class RecurringTests
 {
     [Fact]

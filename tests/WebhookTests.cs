@@ -3,7 +3,7 @@ using System.Text;
 using Nop.Core.Domain.Payments;
 using Nop.Services;
 
-/// <summary>Job 14: PayPal's webhook events.</summary>
+/// <summary>PayPal's webhook events.</summary>
 public class WebhookTests
 {
     private static async Task<string> CreateWebhook(StoreHost store)
